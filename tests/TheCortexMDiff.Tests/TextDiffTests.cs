@@ -80,6 +80,7 @@ public sealed class TextDiffTests
     [Theory]
     [InlineData("   4:\t1840      \tadds\tr0, r0, r1", AddressStripping.LeadingOnly, "   4:\t1840      \tadds\tr0, r0, r1")]
     [InlineData(" 8000006:\te7fd      \tb.n\t0x8000004", AddressStripping.All, "\te7fd      \tb.n\t0xADDR")]
+    [InlineData(" 8000002:\tb108      \tcbz\tr0, 8000008 <done>", AddressStripping.All, "\tb108      \tcbz\tr0, ADDR <done>")]
     [InlineData(" 8000008:\t2020      \tmovs\tr0, #0x20", AddressStripping.All, "\t2020      \tmovs\tr0, #0x20")]
     [InlineData(" 800000c:\t20001000 \t.word\t0x20001000", AddressStripping.All, "\tADDR \t.word\t0xADDR")]
     public void StripLine_MasksOnlyAddresses(string line, AddressStripping stripping, string expected)
