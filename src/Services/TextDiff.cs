@@ -23,12 +23,12 @@ public static partial class TextDiff
         string[] linesA = SplitLines(textA);
         string[] linesB = SplitLines(textB);
 
-        // Both temp files are named by process id, so two comparisons running at once in the same
-        // process share and overwrite the same files.
+        // Both temp files carry an id of this call, so comparisons running at once in the same
+        // process never share a file.
         string tmpDir = Path.GetTempPath();
-        int pid = Environment.ProcessId;
-        string fileA = Path.Combine(tmpDir, $"cortexmdiff_a_{pid}.txt");
-        string fileB = Path.Combine(tmpDir, $"cortexmdiff_b_{pid}.txt");
+        string id = Guid.NewGuid().ToString("N");
+        string fileA = Path.Combine(tmpDir, $"cortexmdiff_a_{id}.txt");
+        string fileB = Path.Combine(tmpDir, $"cortexmdiff_b_{id}.txt");
 
         try
         {
@@ -46,8 +46,8 @@ public static partial class TextDiff
             // Run the system diff command
             string diffOutput = RunDiff(fileA, fileB, algoFlag);
 
-            // An empty result also comes back when diff fails or cannot be started, so in that
-            // case the listing is shown as unchanged.
+            // RunDiff throws when diff fails or cannot be started, so an empty result means no
+            // difference.
             if (string.IsNullOrEmpty(diffOutput))
             {
                 // Files are identical (diff produced no output)
@@ -179,12 +179,12 @@ public static partial class TextDiff
             process.WaitForExit();
 
             // diff exits with 1 if files differ, 2 on error
-            return process.ExitCode <= 1 ? stdout : string.Empty;
+            return process.ExitCode <= 1 ? stdout : throw new InvalidOperationException(stderr.Trim());
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // diff not available; return empty to trigger identical-file fallback
-            return string.Empty;
+            // diff is missing or failed; the caller shows the error rather than identical files
+            throw new InvalidOperationException($"diff failed: {ex.Message}", ex);
         }
     }
 

@@ -161,13 +161,11 @@ namespace TheCortexMDiff.Views
 
         private void ScrollToIndex(int index)
         {
-            double lineHeight = 20;
-            // Every row is assumed to be 20 pixels high. For example, index 50 scrolls to offset
-            // 1000.
-            var targetOffset = index * lineHeight;
-            // ChangeView with null for the horizontal offset and zoom changes only the vertical
-            // position.
-            DiffScrollViewer.ChangeView(null, targetOffset, null, disableAnimation: true);
+            // The row itself is realized, laid out and brought to the top of the view, so rows of
+            // any height, such as wrapped lines, are reached.
+            var element = DiffRepeater.GetOrCreateElement(index);
+            element.UpdateLayout();
+            element.StartBringIntoView(new BringIntoViewOptions { VerticalAlignmentRatio = 0, AnimationDesired = false });
         }
     }
 }

@@ -2,6 +2,9 @@ using TheCortexMDiff.Models;
 using TheCortexMDiff.Services;
 using Xunit;
 
+// One test empties PATH for a moment, which would hide objdump and diff from tests running beside it.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TheCortexMDiff.Tests;
 
 public sealed class TextDiffTests
@@ -71,10 +74,39 @@ public sealed class TextDiffTests
     {
         var diff = DiffFixtures("v1.elf", "v2.elf", algorithm);
 
-        // A flag diff rejects makes it fail, which would show the files as identical.
+        // A flag diff rejects makes it fail, and Compute would throw.
         Assert.True(diff.HasChanges);
         Assert.Equal(6, diff.AddedCount);
         Assert.Equal(5, diff.RemovedCount);
+    }
+
+    [Fact]
+    public void Compute_RunningConcurrently_EachDiffsItsOwnTexts()
+    {
+        string v1 = Disassembler.Disassemble(Fixture("v1.elf"), InstructionSet.CortexM).Text;
+        string v2 = Disassembler.Disassemble(Fixture("v2.elf"), InstructionSet.CortexM).Text;
+
+        // Odd runs compare two versions, even runs a file with itself, all at the same time.
+        Parallel.For(0, 32, i =>
+        {
+            var diff = TextDiff.Compute(v1, i % 2 == 1 ? v2 : v1);
+            Assert.Equal(i % 2 == 1 ? 6 : 0, diff.AddedCount);
+        });
+    }
+
+    [Fact]
+    public void Compute_DiffCannotStart_ThrowsRatherThanShowingNoChanges()
+    {
+        string? path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Fixture(""));
+        try
+        {
+            Assert.Throws<InvalidOperationException>(() => TextDiff.Compute("movs\tr1, #2", "movs\tr1, #3"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
     }
 
     [Theory]
