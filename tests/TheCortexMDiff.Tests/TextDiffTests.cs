@@ -2,7 +2,8 @@ using TheCortexMDiff.Models;
 using TheCortexMDiff.Services;
 using Xunit;
 
-// One test empties PATH for a moment, which would hide objdump and diff from tests running beside it.
+// One test points PATH at a folder without diff for a moment, which would hide objdump and diff
+// from tests running beside it.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace TheCortexMDiff.Tests;
