@@ -182,9 +182,9 @@ public sealed partial class MainWindow : Window
 
         string pathA = _filepathA;
         string pathB = _filepathB;
-        var instructionSet = (InstructionSet)(byte)InstructionSetCombo.SelectedIndex;
-        var diffAlgo = (DiffAlgorithm)(byte)DiffAlgoCombo.SelectedIndex;
-        var addrStrip = (AddressStripping)(byte)AddrStripCombo.SelectedIndex;
+        var instructionSet = (InstructionSet)InstructionSetCombo.SelectedIndex;
+        var diffAlgo = (DiffAlgorithm)DiffAlgoCombo.SelectedIndex;
+        var addrStrip = (AddressStripping)AddrStripCombo.SelectedIndex;
 
         try
         {
