@@ -223,14 +223,14 @@ public sealed partial class MainWindow : Window
             SetLoadingState(false, "");
             MeldBtn.IsEnabled = true;
 
-            string isLabel = InstructionSetCombo.SelectedIndex switch { 0 => "Cortex-M (Thumb)", 1 => "Auto-detect", 2 => "ARM", _ => "" };
-            string algoLabel = DiffAlgoCombo.SelectedIndex switch { 0 => "Default", 1 => "Minimal", 2 => "Speed (large files)", _ => "" };
+            string instructionSetLabel = instructionSet switch { InstructionSet.CortexM => "Cortex-M (Thumb)", InstructionSet.AutoDetect => "Auto-detect", InstructionSet.ARM => "ARM", _ => "" };
+            string algoLabel = diffAlgo switch { DiffAlgorithm.Default => "Default", DiffAlgorithm.Minimal => "Minimal", DiffAlgorithm.SpeedLargeFiles => "Speed (large files)", _ => "" };
             string nameShortA = DisplayName(_filepathA, _filepathB, 1);
             string nameShortB = DisplayName(_filepathA, _filepathB, 2);
 
             SubtitleText.Text = diff.HasChanges
-                ? $"{nameShortA} vs {nameShortB} — {isLabel} — {algoLabel} — {diff.AddedCount.ToString(System.Globalization.CultureInfo.InvariantCulture)} added, {diff.RemovedCount.ToString(System.Globalization.CultureInfo.InvariantCulture)} removed"
-                : $"{nameShortA} vs {nameShortB} — {isLabel} — {algoLabel} — Files are identical";
+                ? $"{nameShortA} vs {nameShortB} — {instructionSetLabel} — {algoLabel} — {diff.AddedCount.ToString(System.Globalization.CultureInfo.InvariantCulture)} added, {diff.RemovedCount.ToString(System.Globalization.CultureInfo.InvariantCulture)} removed"
+                : $"{nameShortA} vs {nameShortB} — {instructionSetLabel} — {algoLabel} — Files are identical";
         }
         catch (OperationCanceledException)
         {
