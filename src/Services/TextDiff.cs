@@ -165,8 +165,6 @@ public static partial class TextDiff
             // Read stderr concurrently to prevent pipe buffer deadlock with
             // large diff outputs that exceed the 64KB OS pipe buffer.
             string stderr = string.Empty;
-            // Stdout and stderr are read at the same time; reading them one after another can
-            // block once the other pipe fills.
             var errThread = new Thread(() => { stderr = process.StandardError.ReadToEnd(); })
                 { IsBackground = true };
             errThread.Start();
